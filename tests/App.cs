@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+// The tests share the process's settings file, registry and environment, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MEUpdater.Tests
+{
+    /// <summary>
+    /// Points the settings, data and registry folders at a temporary folder before any MainForm
+    /// exists, and reaches MainForm's private members by reflection.
+    /// </summary>
+    internal static class App
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "meupdater-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly Type FormType;
+        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        static App()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            FormType = Type.GetType("MEUpdater.MainForm, MEUpdater", true);
+        }
+
+        public static Form NewForm() { return (Form)Activator.CreateInstance(FormType, true); }
+
+        public static T Get<T>(Form form, string field) { return (T)FormType.GetField(field, Any).GetValue(form); }
+
+        public static string Text(Form form, string control) { return Get<Control>(form, control).Text; }
+
+        public static object Call(Form form, string method, params object[] args)
+        {
+            try { return FormType.GetMethod(method, Any).Invoke(form, args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        /// <summary>Makes a folder with a file in it; the suite's main folder gets its .toc.</summary>
+        public static string Addon(string parent, string name, string version)
+        {
+            string dir = Path.Combine(parent, name);
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, name + ".toc"), "## Title: " + name + "\n## Version: " + version + "\n");
+            return dir;
+        }
+
+        /// <summary>A new game folder with an empty _retail_/Interface/AddOns; returns the game root.</summary>
+        public static string Game()
+        {
+            string root = Path.Combine(Root, "game-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(AddOns(root));
+            return root;
+        }
+
+        public static string AddOns(string root) { return Path.Combine(root, "_retail_", "Interface", "AddOns"); }
+    }
+}
