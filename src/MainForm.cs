@@ -23,8 +23,11 @@ namespace MEUpdater
 
         private const string Repo = "GaldaRa/MidnightEssentials";
         private const string AssetName = "MidnightEssentials.zip";
-        private const string LatestApi = "https://api.github.com/repos/" + Repo + "/releases/latest";
-        private const string LatestDownload = "https://github.com/" + Repo + "/releases/latest/download/" + AssetName;
+        // ME_UPDATER_GITHUB, when set (for example http://127.0.0.1:8765), stands in for both
+        // https://api.github.com and https://github.com in the release addresses.
+        private static readonly string GitHub = Environment.GetEnvironmentVariable("ME_UPDATER_GITHUB");
+        private static readonly string LatestApi = (GitHub ?? "https://api.github.com") + "/repos/" + Repo + "/releases/latest";
+        private static readonly string LatestDownload = (GitHub ?? "https://github.com") + "/" + Repo + "/releases/latest/download/" + AssetName;
 
         private static readonly string[] AddonFolders = new[] {
             "MidnightEssentials",
@@ -574,7 +577,7 @@ namespace MEUpdater
             // Chooses the URL in this order: the asset URL read from the release data, then the
             // tag-specific download, then the latest-release redirect.
             string url = latestUrl ?? (latestVersion != null
-                ? "https://github.com/" + Repo + "/releases/download/" + latestVersion + "/" + AssetName
+                ? (GitHub ?? "https://github.com") + "/" + Repo + "/releases/download/" + latestVersion + "/" + AssetName
                 : LatestDownload);
 
             using (WebClient client = NewClient())

@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -11,12 +14,14 @@ namespace MEUpdater.Tests
 {
     /// <summary>
     /// Points the settings, data and registry folders at a temporary folder before any MainForm
-    /// exists, and reaches MainForm's private members by reflection.
+    /// exists, points the release addresses at a free local port for the stand-in release server,
+    /// and reaches MainForm's private members by reflection.
     /// </summary>
     internal static class App
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "meupdater-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly Type FormType;
+        public static readonly int Port;
         private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
         static App()
@@ -24,6 +29,11 @@ namespace MEUpdater.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            Port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Environment.SetEnvironmentVariable("ME_UPDATER_GITHUB", "http://127.0.0.1:" + Port);
             FormType = Type.GetType("MEUpdater.MainForm, MEUpdater", true);
         }
 
@@ -37,6 +47,24 @@ namespace MEUpdater.Tests
         {
             try { return FormType.GetMethod(method, Any).Invoke(form, args); }
             catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        /// <summary>Runs the window's messages until done() holds, for at most 30 seconds.</summary>
+        public static void Pump(Func<bool> done)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!done() && watch.Elapsed.TotalSeconds < 30) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+            Assert.True(done(), "timed out");
+        }
+
+        /// <summary>Starts the stand-in release server serving folder's content under tag.</summary>
+        public static Process Serve(string tag, string folder)
+        {
+            Process server = Process.Start(new ProcessStartInfo("mono",
+                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ReleaseServer.exe") + "\" " + Port
+                + " " + tag + " MidnightEssentials.zip \"" + folder + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            server.StandardOutput.ReadLine();
+            return server;
         }
 
         /// <summary>Makes a folder with a file in it; the suite's main folder gets its .toc.</summary>
