@@ -67,7 +67,7 @@ namespace MEUpdater.Tests
             return server;
         }
 
-        /// <summary>Makes a folder with a file in it; the suite's main folder gets its .toc.</summary>
+        /// <summary>Makes an add-on folder holding its .toc with a "## Version:" line.</summary>
         public static string Addon(string parent, string name, string version)
         {
             string dir = Path.Combine(parent, name);

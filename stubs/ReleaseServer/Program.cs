@@ -27,6 +27,10 @@ namespace ReleaseServer
             listener.Start();
             Console.WriteLine("Serving " + asset + " (" + tag + ") on " + root);
 
+            // The zip's address for a repository, where the release data and the redirect point.
+            Func<string, string, string> download = (owner, repo) =>
+                root + owner + "/" + repo + "/releases/download/" + tag + "/" + asset;
+
             while (true)
             {
                 HttpListenerContext ctx = listener.GetContext();
@@ -37,9 +41,8 @@ namespace ReleaseServer
                 // GET /repos/{owner}/{repo}/releases/latest: the release, one line of JSON.
                 if (p.Length == 5 && p[0] == "repos" && p[3] == "releases" && p[4] == "latest")
                 {
-                    string download = root + p[1] + "/" + p[2] + "/releases/download/" + tag + "/" + asset;
                     body = Encoding.UTF8.GetBytes("{\"tag_name\":\"" + tag + "\",\"assets\":[{\"name\":\"" + asset
-                        + "\",\"browser_download_url\":\"" + download + "\"}]}");
+                        + "\",\"browser_download_url\":\"" + download(p[1], p[2]) + "\"}]}");
                     res.ContentType = "application/json";
                 }
                 // GET /{owner}/{repo}/releases/download/TAG/ASSET: the zip.
@@ -52,7 +55,7 @@ namespace ReleaseServer
                 else if (p.Length == 6 && p[2] == "releases" && p[3] == "latest" && p[4] == "download" && p[5] == asset)
                 {
                     res.StatusCode = 302;
-                    res.RedirectLocation = root + p[0] + "/" + p[1] + "/releases/download/" + tag + "/" + asset;
+                    res.RedirectLocation = download(p[0], p[1]);
                 }
                 else res.StatusCode = 404;
 
