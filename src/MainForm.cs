@@ -272,17 +272,18 @@ namespace MEUpdater
             using (SolidBrush blue = new SolidBrush(Theme.AccentDark))
             using (SolidBrush gold = new SolidBrush(Theme.AccentLight))
             using (SolidBrush dim = new SolidBrush(Theme.Muted))
+            using (StringFormat fmt = new StringFormat(StringFormat.GenericTypographic))
             {
                 // The title is drawn twice with two clip regions. The first 8 characters are in
                 // the dark accent and the rest are in the light accent. The split point comes from
                 // measuring that character range. If the measurement fails, a fixed offset is
                 // used.
-                StringFormat fmt = new StringFormat(StringFormat.GenericTypographic);
                 float tx = S(78), ty = S(16);
                 fmt.SetMeasurableCharacterRanges(new[] { new CharacterRange(0, 8) });
                 Region[] regions = g.MeasureCharacterRanges("MidnightEssentials", title,
                     new RectangleF(tx, ty, S(400), S(40)), fmt);
                 float splitX = regions.Length > 0 ? regions[0].GetBounds(g).Right : tx + S(110);
+                foreach (Region r in regions) r.Dispose();
 
                 GraphicsState state = g.Save();
                 g.SetClip(new RectangleF(0, 0, splitX, S(76)));
