@@ -573,8 +573,10 @@ namespace MEUpdater
             // The file name includes the version, so each release gets its own zip file. "latest"
             // is used when the version check failed.
             string zipPath = Path.Combine(tempDir, "MidnightEssentials-" + version + ".zip");
-            string staging = Path.Combine(tempDir, "staging");
             string addOns = addOnsPath;
+            // Staging and the backup sit beside AddOns, on its volume, because Swap's
+            // Directory.Move cannot cross volumes; the user's data folder may be on another drive.
+            string staging = addOns + ".staging";
             // Chooses the URL in this order: the asset URL read from the release data, then the
             // tag-specific download, then the latest-release redirect.
             string url = latestUrl ?? (latestVersion != null
@@ -601,7 +603,7 @@ namespace MEUpdater
                 List<string> newFolders = await System.Threading.Tasks.Task.Run(delegate { return Unpack(zipPath, staging); });
                 // Ticks make the backup folder name unique for each run, so an earlier leftover
                 // backup is never reused.
-                backup = Path.Combine(tempDir, "backup-" + DateTime.Now.Ticks);
+                backup = addOns + ".backup-" + DateTime.Now.Ticks;
                 // Unpacking and swapping run on the thread pool so the window stays responsive.
                 // The awaits then return to the UI thread for logging.
                 int kept = await System.Threading.Tasks.Task.Run(delegate { return Swap(addOns, staging, backup, newFolders); });

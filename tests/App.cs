@@ -76,10 +76,10 @@ namespace MEUpdater.Tests
             return dir;
         }
 
-        /// <summary>A new game folder with an empty _retail_/Interface/AddOns; returns the game root.</summary>
-        public static string Game()
+        /// <summary>A new game folder with an empty _retail_/Interface/AddOns under parent (else Root); returns the game root.</summary>
+        public static string Game(string parent = null)
         {
-            string root = Path.Combine(Root, "game-" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(parent ?? Root, "game-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(AddOns(root));
             return root;
         }

@@ -66,7 +66,8 @@ namespace MEUpdater.Tests
         [Fact]
         public void UpdateInstallsTheReleaseAndKeepsOtherAddons()
         {
-            string root = App.Game(), addOns = App.AddOns(root);
+            // The game lies on another volume (a tmpfs) than the data folder, as on a second drive.
+            string root = App.Game("/dev/shm"), addOns = App.AddOns(root);
             App.Addon(addOns, "MidnightEssentials", "1.0");
             App.Addon(addOns, "ME_Minimap", "1.0");
             App.Addon(addOns, "OtherAddon", "1.0");
