@@ -622,8 +622,12 @@ namespace MEUpdater
             catch (Exception ex)
             {
                 TryDelete(staging);
-                TryDelete(backup);
                 Log("The update failed, restoring the previous install.", Theme.Bad);
+                // A backup that still holds folders is one that Swap could not move back: it is
+                // kept, and named, so the user's previous folders are not lost.
+                if (backup != null && Directory.Exists(backup) && Directory.GetDirectories(backup).Length > 0)
+                    Log("Some folders could not be restored; they are kept in " + backup, Theme.Bad);
+                else TryDelete(backup);
                 throw;
             }
         }
