@@ -9,6 +9,7 @@ using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -427,7 +428,7 @@ namespace MEUpdater
         /// instead of a JSON parser. Any network or parse error is swallowed, so the version simply
         /// stays unknown.
         /// </summary>
-        private async System.Threading.Tasks.Task CheckLatest()
+        private async Task CheckLatest()
         {
             using (WebClient client = NewClient())
             {
@@ -564,7 +565,7 @@ namespace MEUpdater
             RefreshState();
         }
 
-        private async System.Threading.Tasks.Task RunUpdate()
+        private async Task RunUpdate()
         {
             string tempDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "MidnightEssentials Updater");
@@ -585,7 +586,7 @@ namespace MEUpdater
 
             using (WebClient client = NewClient())
             {
-                client.DownloadProgressChanged += delegate(object s, System.Net.DownloadProgressChangedEventArgs e) {
+                client.DownloadProgressChanged += delegate(object s, DownloadProgressChangedEventArgs e) {
                     if (e.TotalBytesToReceive > 0)
                         progress.Value = 0.7f * e.BytesReceived / e.TotalBytesToReceive;
                 };
@@ -600,16 +601,16 @@ namespace MEUpdater
             string backup = null;
             try
             {
-                List<string> newFolders = await System.Threading.Tasks.Task.Run(delegate { return Unpack(zipPath, staging); });
+                List<string> newFolders = await Task.Run(delegate { return Unpack(zipPath, staging); });
                 // Ticks make the backup folder name unique for each run, so an earlier leftover
                 // backup is never reused.
                 backup = addOns + ".backup-" + DateTime.Now.Ticks;
                 // Unpacking and swapping run on the thread pool so the window stays responsive.
                 // The awaits then return to the UI thread for logging.
-                int kept = await System.Threading.Tasks.Task.Run(delegate { return Swap(addOns, staging, backup, newFolders); });
+                int kept = await Task.Run(delegate { return Swap(addOns, staging, backup, newFolders); });
                 // Cleanup runs only after a successful swap. At that point the backup is no longer
                 // needed.
-                await System.Threading.Tasks.Task.Run(delegate
+                await Task.Run(delegate
                 {
                     TryDelete(staging);
                     TryDelete(backup);
@@ -645,14 +646,14 @@ namespace MEUpdater
             // StartsWith check.
             string basePath = Path.GetFullPath(staging).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             List<string> folders = new List<string>();
-            using (System.IO.Compression.ZipArchive zip = System.IO.Compression.ZipFile.OpenRead(zipPath))
+            using (ZipArchive zip = ZipFile.OpenRead(zipPath))
             {
                 // The zip may hold the suite at its root or under an outer folder. The wrapper is
                 // the prefix before "MidnightEssentials/MidnightEssentials.toc". For example,
                 // "pkg/MidnightEssentials/MidnightEssentials.toc" gives "pkg/", and a root entry
                 // gives "".
                 string wrapper = null;
-                foreach (System.IO.Compression.ZipArchiveEntry entry in zip.Entries)
+                foreach (ZipArchiveEntry entry in zip.Entries)
                 {
                     string name = entry.FullName.Replace('\\', '/');
                     int i = name.IndexOf("MidnightEssentials/MidnightEssentials.toc", StringComparison.OrdinalIgnoreCase);
@@ -662,7 +663,7 @@ namespace MEUpdater
                 }
                 if (wrapper == null) throw new Exception("the download is not a MidnightEssentials zip (MidnightEssentials.toc not found).");
 
-                foreach (System.IO.Compression.ZipArchiveEntry entry in zip.Entries)
+                foreach (ZipArchiveEntry entry in zip.Entries)
                 {
                     string name = entry.FullName.Replace('\\', '/');
                     if (!name.StartsWith(wrapper, StringComparison.OrdinalIgnoreCase)) continue;
