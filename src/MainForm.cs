@@ -620,7 +620,7 @@ namespace MEUpdater
                 Log("Your settings were left alone (saved variables live in the WTF folder).", Theme.Good);
                 Log("Restart the game or use /reload.", Theme.Muted);
             }
-            catch (Exception ex)
+            catch
             {
                 TryDelete(staging);
                 Log("The update failed, restoring the previous install.", Theme.Bad);
